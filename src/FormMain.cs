@@ -1,4 +1,3 @@
-using MaterialSkin;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -1326,11 +1325,11 @@ namespace SellerSign
 
         private void AddRemoveUSBHandler()
         {
-            ConnectionOptions options = new ConnectionOptions();
-            options.EnablePrivileges = true;
-            ManagementScope scope = new ManagementScope("root\\CIMV2", options);
             try
             {
+                ConnectionOptions options = new ConnectionOptions();
+                options.EnablePrivileges = true;
+                ManagementScope scope = new ManagementScope("root\\CIMV2", options);
                 WqlEventQuery query = new WqlEventQuery();
                 query.EventClassName = "__InstanceDeletionEvent";
                 query.WithinInterval = new TimeSpan(0, 0, 3);
@@ -1348,11 +1347,11 @@ namespace SellerSign
 
         private void AddInsetUSBHandler()
         {
-            ConnectionOptions options = new ConnectionOptions();
-            options.EnablePrivileges = true;
-            ManagementScope scope = new ManagementScope("root\\CIMV2", options);
             try
             {
+                ConnectionOptions options = new ConnectionOptions();
+                options.EnablePrivileges = true;
+                ManagementScope scope = new ManagementScope("root\\CIMV2", options);
                 WqlEventQuery query = new WqlEventQuery();
                 query.EventClassName = "__InstanceCreationEvent";
                 query.WithinInterval = new TimeSpan(0, 0, 3);

@@ -1,0 +1,30 @@
+using System.Windows.Forms;
+using SellerSign;
+using SellerSign.Properties;
+using Xunit;
+
+namespace Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartsWithLogToolbarAndTrayAndOpensSettingsWhenNothingIsConfigured()
+        {
+            Settings.Default.Reset();
+            bool settingsOpened = false;
+            Ui.OnDialog<SettingWindow>(w => { settingsOpened = true; w.Close(); });
+            using (FormMain form = new FormMain())
+            {
+                form.Show();
+                Ui.WaitFor(() => settingsOpened);
+                Assert.True(Ui.Field<ToolStrip>(form, "tsMain").Items.Count >= 3);
+                Assert.NotNull(Ui.Field<RichTextBox>(form, "txtLogs"));
+                NotifyIcon tray = Ui.Field<NotifyIcon>(form, "notifyIcon");
+                Assert.True(tray.Visible);
+                Assert.NotNull(tray.Icon);
+                Ui.OnMessageBox(DialogResult.Yes);
+                form.Close();
+            }
+        }
+    }
+}
