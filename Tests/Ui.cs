@@ -13,7 +13,7 @@ namespace Tests
     // pumps messages while waiting, and reaches the forms' private controls and handlers.
     static class Ui
     {
-        public static void OnDialog(Func<Form, bool> matches, Action<Form> answer)
+        public static IDisposable OnDialog(Func<Form, bool> matches, Action<Form> answer)
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
@@ -30,11 +30,12 @@ namespace Tests
                 }
             };
             timer.Start();
+            return timer;
         }
 
-        public static void OnDialog<T>(Action<T> answer) where T : Form
+        public static IDisposable OnDialog<T>(Action<T> answer) where T : Form
         {
-            OnDialog(f => f is T, f => answer((T)f));
+            return OnDialog(f => f is T, f => answer((T)f));
         }
 
         // Answers the next MessageBox with the given result and hands back its text.

@@ -252,7 +252,7 @@ namespace SellerSign
 
             try
             {
-                Connection.Start();
+                Connection.Start().Wait();
             }
             catch (Exception ex)
             {
@@ -1562,7 +1562,8 @@ namespace SellerSign
                     ShowMsg(usbToken.message, Color.Red);
                 }
 
-                if (!usbToken.success)
+                // only the timer's own tick disconnects: CloseConnection sends the status, which comes back here
+                if (!usbToken.success && sender != null)
                 {
                     CloseConnection();
                 }
@@ -1599,6 +1600,7 @@ namespace SellerSign
 
         private void FormMain_SizeChanged(object sender, EventArgs e)
         {
+            FormMain_MinimumSizeChanged(sender, e);
         }
 
         private void FormMain_FormClosing(object sender, FormClosingEventArgs e)

@@ -87,9 +87,10 @@ namespace XLApi
             ActionFileResult result = new ActionFileResult();
             try
             {
-                Uri uri = new Uri(Protocol + SERVER + "/" + path);
-                if (!string.IsNullOrEmpty(COOKIES) && cookieJar.GetCookies(uri).Count == 0)
-                    cookieJar.SetCookies(uri, COOKIES.Replace(';', ','));
+                Uri root = new Uri(Protocol + SERVER + "/");
+                Uri uri = new Uri(root, path);
+                if (!string.IsNullOrEmpty(COOKIES) && cookieJar.GetCookies(root).Count == 0)
+                    cookieJar.SetCookies(root, COOKIES.Replace(';', ','));
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
                 request.Method = method;
                 request.CookieContainer = cookieJar;
@@ -104,7 +105,7 @@ namespace XLApi
                 using (MemoryStream ms = new MemoryStream())
                 {
                     response.GetResponseStream().CopyTo(ms);
-                    COOKIES = cookieJar.GetCookieHeader(uri);
+                    COOKIES = cookieJar.GetCookieHeader(root);
                     if ((response.ContentType ?? string.Empty).Contains("json"))
                     {
                         JObject json = JObject.Parse(Encoding.UTF8.GetString(ms.ToArray()));
