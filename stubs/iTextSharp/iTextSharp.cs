@@ -122,8 +122,7 @@ namespace iTextSharp.text.pdf
 
         public void Dispose()
         {
-            // Signing closes the document itself; only an unsigned stamper is closed here.
-            if (!appearance.Signed) Inner.Dispose();
+            Inner.Dispose();
         }
     }
 
@@ -132,7 +131,6 @@ namespace iTextSharp.text.pdf
         public enum RenderingMode { GRAPHIC_AND_DESCRIPTION }
 
         internal readonly CorePdf.PdfSignatureAppearance Inner;
-        internal bool Signed;
         private Image signatureGraphic;
         private Font layer2Font;
 
@@ -194,7 +192,6 @@ namespace iTextSharp.text.pdf.security
         {
             CoreSecurity.MakeSignature.SignDetached(sap.Inner, externalSignature.Inner, chain, null, null, null,
                 estimatedSize, CoreSecurity.CryptoStandard.Cms);
-            sap.Signed = true;
         }
     }
 }
