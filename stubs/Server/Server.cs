@@ -4,7 +4,8 @@
 // Its data lives in memory, seeded from seed.json; the signed files it receives are written to an output folder.
 // Every call it receives is printed, one line each.
 //   mono InvoiceServer.exe <port> [seed.json] [output folder]
-// Push a hub call to the connected clients: POST /push {"method":"billSigning","args":["HD001"]}
+// Push a hub call to the connected clients (those registered with usbTokenConnect):
+//   POST /push {"method":"billSigning","args":["HD001"]}
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -35,6 +36,7 @@ namespace InvoiceServer
         {
             public string Captcha;
             public JObject User;
+            public string ConnectId;
         }
 
         class HubClient
@@ -98,13 +100,16 @@ namespace InvoiceServer
             lock (received) return received.Where(c => c.Name == name).Select(c => c.Data).ToList();
         }
 
-        // Sends a hub call to every connected client; answers how many got it.
+        // Sends a hub call to the clients whose connection id a session registered with usbTokenConnect;
+        // answers how many got it.
         public int Push(string method, params object[] args)
         {
             int count = 0;
+            List<string> registered;
+            lock (sessions) registered = sessions.Values.Select(s => s.ConnectId).ToList();
             lock (clients)
             {
-                foreach (KeyValuePair<string, HubClient> client in clients.ToList())
+                foreach (KeyValuePair<string, HubClient> client in clients.Where(c => registered.Contains(c.Key)).ToList())
                 {
                     JObject message = new JObject { { "H", client.Value.Hub }, { "M", method }, { "A", JArray.FromObject(args) } };
                     JObject envelope = new JObject { { "C", (++messageId).ToString() }, { "M", new JArray(message) } };
@@ -191,7 +196,7 @@ namespace InvoiceServer
             }
             if (session.User == null) return Fail("Chưa đăng nhập hoặc phiên làm việc đã hết hạn");
 
-            JObject invoice = Invoice((string)(json == null ? query["id"] ?? query["invoiceid"] : json["invoiceid"]));
+            JObject invoice = Invoice(json is JObject ? (string)json["invoiceid"] : query["id"] ?? query["invoiceid"]);
             switch (path)
             {
                 case "frmcsoperator/getskey":
@@ -209,6 +214,7 @@ namespace InvoiceServer
                 case "frmcsprint/get":
                     return Ok(new JArray(Rows("FrmCsPrint", "id", (string)json["id"])));
                 case "frmsoinvheader/usbtokenconnect":
+                    session.ConnectId = (string)json["connectId"];
                     return Ok(null);
                 case "frmsoinvheader/getall":
                     return Ok(invoice == null ? new JArray() : new JArray(invoice));
