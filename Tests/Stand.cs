@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -36,7 +38,9 @@ namespace Tests
             Signed = Path.Combine(Path.GetTempPath(), "sellersign-signed-" + port);
             Server = new Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json"), Signed);
             Server.Start();
-            Settings.Default.Reset();
+            foreach (SettingsProperty setting in Settings.Default.Properties)
+                Settings.Default[setting.Name] = TypeDescriptor.GetConverter(setting.PropertyType).ConvertFromInvariantString((string)setting.DefaultValue);
+            Settings.Default.Save();
             MainController.USER = null;
             MainController.COOKIES = null;
             MainController.SERVER = null;
@@ -52,6 +56,17 @@ namespace Tests
             Settings.Default.Pwd = "123456";
             Settings.Default.SecKey = secretKey;
             Settings.Default.CertNo = Token.GetSerialNumberString();
+            Settings.Default.Save();
+        }
+
+        // The sync database of stubs/accounting.sql, as the user sets it in Settings.
+        public void ConfigureSync()
+        {
+            Settings.Default.SqlType = "M";
+            Settings.Default.SqlServer = "localhost";
+            Settings.Default.SqlUser = "sellersign";
+            Settings.Default.SqlPwd = "sellersign";
+            Settings.Default.SqlDb = "accounting";
             Settings.Default.Save();
         }
 

@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using SellerSign;
-using SellerSign.Properties;
 using Xunit;
 
 namespace Tests
@@ -10,9 +9,9 @@ namespace Tests
         [Fact]
         public void StartsWithLogToolbarAndTrayAndOpensSettingsWhenNothingIsConfigured()
         {
-            Settings.Default.Reset();
             bool settingsOpened = false;
             Ui.OnDialog<SettingWindow>(w => { settingsOpened = true; w.Close(); });
+            using (new Stand())
             using (FormMain form = new FormMain())
             {
                 form.Show();
