@@ -14,11 +14,8 @@ namespace Tests
         [Fact]
         public void ConnectsWithTheSavedSettingsAndTheCertificate()
         {
-            using (Stand stand = new Stand())
+            using (Stand stand = Stand.Connected())
             {
-                stand.Configure();
-                FormMain form = stand.Start();
-
                 string hubId = (string)stand.WaitForCall("hub connected")[0];
                 Assert.All(stand.WaitForCall("FrmSoInvHeader/usbTokenConnect"), c => Assert.Equal(hubId, (string)c["connectId"]));
                 JToken status = stand.WaitForCall("hub invStatusSend")[0][0];
@@ -60,10 +57,8 @@ namespace Tests
         [Fact]
         public void SendsTheStatusWhenTheServerAsks()
         {
-            using (Stand stand = new Stand())
+            using (Stand stand = Stand.Connected())
             {
-                stand.Configure();
-                stand.Start();
                 int sent = stand.WaitForCall("hub invStatusSend").Count;
                 stand.Server.Push("getClientStatus");
                 Assert.Equal("Cong ty TNHH Mau", (string)stand.WaitForCall("hub invStatusSend", sent + 1).Last()[0]["CertName"]);
@@ -73,10 +68,9 @@ namespace Tests
         [Fact]
         public void KeepsAliveEveryTwoMinutesAndDisconnectsWhenRefused()
         {
-            using (Stand stand = new Stand())
+            using (Stand stand = Stand.Connected())
             {
-                stand.Configure();
-                FormMain form = stand.Start();
+                FormMain form = stand.Form;
                 Timer timer = Ui.Field<Timer>(form, "dispatcherTimer");
                 Assert.Equal(120000, timer.Interval);
                 Assert.True(timer.Enabled);
@@ -95,14 +89,26 @@ namespace Tests
         }
 
         [Fact]
+        public void ReloadsAndReconnectsWhenTheTokenIsPluggedOut()
+        {
+            using (Stand stand = Stand.Connected())
+            {
+                Ui.Call(stand.Form, "USBRemovedHandler");
+
+                Assert.Contains("USB was plugged out", stand.Log);
+                Assert.Equal(2, stand.Server.CallsTo("home/loginWithSecKey").Count);
+                string again = (string)stand.WaitForCall("hub connected", 2)[1];
+                Assert.Equal(again, (string)stand.Server.CallsTo("FrmSoInvHeader/usbTokenConnect").Last()["connectId"]);
+            }
+        }
+
+        [Fact]
         public void ClearsTheLog()
         {
-            using (Stand stand = new Stand())
+            using (Stand stand = Stand.Connected())
             {
-                stand.Configure();
-                FormMain form = stand.Start();
                 Assert.NotEmpty(stand.Log);
-                Ui.Field<ToolStripButton>(form, "TrashButton").PerformClick();
+                Ui.Field<ToolStripButton>(stand.Form, "TrashButton").PerformClick();
                 Assert.Empty(stand.Log);
             }
         }
@@ -110,12 +116,9 @@ namespace Tests
         [Fact]
         public void AsksBeforeClosingThenDisconnectsAndHidesToTheTray()
         {
-            using (Stand stand = new Stand())
+            using (Stand stand = Stand.Connected())
             {
-                stand.Configure();
-                FormMain form = stand.Start();
-                stand.WaitForCall("hub connected");
-
+                FormMain form = stand.Form;
                 form.Hide();
                 Ui.Call(form, "notifyIcon_DoubleClick", null, EventArgs.Empty);
                 Assert.True(form.Visible);

@@ -14,15 +14,6 @@ namespace Tests
 {
     public class SigningTests
     {
-        static Stand Connected()
-        {
-            Stand stand = new Stand();
-            stand.Configure();
-            stand.Start();
-            stand.WaitForCall("hub connected");
-            return stand;
-        }
-
         static JToken Sign(Stand stand, string invoiceid)
         {
             stand.Server.Push("billSigning", invoiceid);
@@ -43,7 +34,7 @@ namespace Tests
         [Fact]
         public void SignsTheInvoicePdfAtTheTemplatePositionAndItsXml()
         {
-            using (Stand stand = Connected())
+            using (Stand stand = Stand.Connected())
             {
                 JToken signed = Sign(stand, "HD001");
 
@@ -63,7 +54,7 @@ namespace Tests
         [Fact]
         public void ReportsWhatStopsSigning()
         {
-            using (Stand stand = Connected())
+            using (Stand stand = Stand.Connected())
             {
                 stand.Server.Push("billSigning", "HD003");
                 Assert.Equal("[\"HD003\",false,\"Mẫu in chưa được cài đặt\"]", stand.WaitForCall("hub billSigningFailure")[0].ToString(Newtonsoft.Json.Formatting.None));
@@ -77,7 +68,7 @@ namespace Tests
         [Fact]
         public void CancelsASignedInvoiceBySigningItsXmlAgain()
         {
-            using (Stand stand = Connected())
+            using (Stand stand = Stand.Connected())
             {
                 Sign(stand, "HD001");
                 stand.Server.Push("billCanceling", "HD001");
@@ -93,7 +84,7 @@ namespace Tests
         [Fact]
         public void ConvertsAnInvoiceToPaper()
         {
-            using (Stand stand = Connected())
+            using (Stand stand = Stand.Connected())
             {
                 stand.Server.Push("billPapering", "HD002");
                 AssertXmlSigned((string)stand.WaitForCall("FrmSoInvHeader/convertBillToken")[0]["xmlFile"], "Paper");
@@ -103,7 +94,7 @@ namespace Tests
         [Fact]
         public void LogsTheSigningCompleteNotice()
         {
-            using (Stand stand = Connected())
+            using (Stand stand = Stand.Connected())
             {
                 stand.Server.Push("billSigningComplete", "HD008", "AA/26E", "01GTKT0/001", "0000008", "C");
                 stand.Server.Push("billSigningComplete", "HD009", "AA/26E", "01GTKT0/001", "0000009", "A");

@@ -48,6 +48,17 @@ namespace Tests
             MainController.cookieJar = new CookieContainer();
         }
 
+        // The program started with the settings of a user who has set it up, once its hub is connected.
+        public static Stand Connected(bool sync = false)
+        {
+            Stand stand = new Stand();
+            stand.Configure();
+            if (sync) stand.ConfigureSync();
+            stand.Start();
+            stand.WaitForCall("hub connected");
+            return stand;
+        }
+
         // The settings a user leaves after logging in and choosing the certificate.
         public void Configure(string secretKey = "3f9a1c7e5b2d4608")
         {

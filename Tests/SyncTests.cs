@@ -13,16 +13,6 @@ namespace Tests
 {
     public class SyncTests
     {
-        static Stand Connected(bool sync)
-        {
-            Stand stand = new Stand();
-            stand.Configure();
-            if (sync) stand.ConfigureSync();
-            stand.Start();
-            stand.WaitForCall("hub connected");
-            return stand;
-        }
-
         static string Json(JToken token)
         {
             return token.ToString(Formatting.None);
@@ -69,7 +59,7 @@ namespace Tests
         [Fact]
         public void ImportsCustomersAndItemsFromTheSyncDatabase()
         {
-            using (Stand stand = Connected(true))
+            using (Stand stand = Stand.Connected(true))
             {
                 JToken status = stand.WaitForCall("hub invStatusSend")[0][0];
                 Assert.Equal("localhost", (string)status["SyncServer"]);
@@ -85,7 +75,7 @@ namespace Tests
         [Fact]
         public void ImportsInvoicesOrRepliesThatThereAreNone()
         {
-            using (Stand stand = Connected(true))
+            using (Stand stand = Stand.Connected(true))
             {
                 stand.Server.Push("invImpInv", "SELECT id, customercode, amount FROM invoices");
                 Assert.Equal("[true,\"\",3]", Json(stand.WaitForCall("hub invInvComplete")[0]));
@@ -99,7 +89,7 @@ namespace Tests
         [Fact]
         public void RepliesThatNoSyncDatabaseIsSetUp()
         {
-            using (Stand stand = Connected(false))
+            using (Stand stand = Stand.Connected())
             {
                 stand.Server.Push("invImpRef", "SELECT code FROM customers", "");
                 stand.Server.Push("invImpInv", "SELECT id FROM invoices");
@@ -111,7 +101,7 @@ namespace Tests
         [Fact]
         public void WritesTheInvoiceNumberBackToTheSyncDatabase()
         {
-            using (Stand stand = Connected(true))
+            using (Stand stand = Stand.Connected(true))
             using (DbConnection db = FormMain.CreateDbConnect("M"))
             {
                 db.ConnectionString = FormMain.getConnectString("M", "localhost", "sellersign", "sellersign", "accounting");
