@@ -72,7 +72,7 @@ namespace XLApi
 
         public static ActionResult GetFile(string form, string action, JObject data)
         {
-            return Send("POST", form + "/" + action, data);
+            return PostRequest(form, action, data);
         }
 
         private static string SignIn(string path, JObject json)
