@@ -1,8 +1,6 @@
 using System;
-using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using SellerSign;
 using Xunit;

@@ -11,18 +11,15 @@ namespace Tests
         {
             bool settingsOpened = false;
             Ui.OnDialog<SettingWindow>(w => { settingsOpened = true; w.Close(); });
-            using (new Stand())
-            using (FormMain form = new FormMain())
+            using (Stand stand = new Stand())
             {
-                form.Show();
+                FormMain form = stand.Start();
                 Ui.WaitFor(() => settingsOpened);
                 Assert.True(Ui.Field<ToolStrip>(form, "tsMain").Items.Count >= 3);
                 Assert.NotNull(Ui.Field<RichTextBox>(form, "txtLogs"));
                 NotifyIcon tray = Ui.Field<NotifyIcon>(form, "notifyIcon");
                 Assert.True(tray.Visible);
                 Assert.NotNull(tray.Icon);
-                Ui.OnMessageBox(DialogResult.Yes);
-                form.Close();
             }
         }
     }
