@@ -137,6 +137,7 @@ namespace iTextSharp.text.pdf
         internal PdfSignatureAppearance(CorePdf.PdfSignatureAppearance inner)
         {
             Inner = inner;
+            Inner.Acro6Layers = true;
         }
 
         public string Reason
