@@ -1600,7 +1600,6 @@ namespace SellerSign
 
         private void FormMain_SizeChanged(object sender, EventArgs e)
         {
-            FormMain_MinimumSizeChanged(sender, e);
         }
 
         private void FormMain_FormClosing(object sender, FormClosingEventArgs e)

@@ -10,7 +10,9 @@ namespace SellerSign
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new FormMain());
+            FormMain form = new FormMain();
+            if (!Properties.Settings.Default.ShowWhenOpen) form.Shown += delegate { form.Hide(); };
+            Application.Run(form);
         }
     }
 }
