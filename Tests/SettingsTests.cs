@@ -46,6 +46,7 @@ namespace Tests
                 Assert.Equal(stand.Host, Settings.Default.Host);
                 Assert.Equal("admin", Settings.Default.User);
                 Assert.Equal("123456", Settings.Default.Pwd);
+                Assert.NotEqual("123456", Settings.Default.PropertyValues["Pwd"].SerializedValue);
                 Assert.Equal("3f9a1c7e5b2d4608", Settings.Default.SecKey);
                 Assert.StartsWith("sid=", Settings.Default.Cookies);
             }
@@ -82,6 +83,7 @@ namespace Tests
                 Assert.Equal(signMethod, Settings.Default.SignMethod);
                 Assert.Equal(Stand.Token.GetSerialNumberString(), Settings.Default.CertNo);
                 Assert.Equal(password, Settings.Default.CertPwd);
+                Assert.True(password == "" || password != (string)Settings.Default.PropertyValues["CertPwd"].SerializedValue);
             }
         }
 

@@ -1,3 +1,7 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
 namespace SellerSign.Properties {
 
     internal sealed partial class Settings {
@@ -10,6 +14,26 @@ namespace SellerSign.Properties {
             // Mono saves a setting that still holds its default value as empty: give each one its value again.
             foreach (System.Configuration.SettingsPropertyValue value in this.PropertyValues) {
                 value.PropertyValue = value.PropertyValue;
+            }
+        }
+
+        // The login and certificate passwords are kept protected for the current user (DPAPI), not as plain text.
+        public override object this[string propertyName] {
+            get {
+                string value = base[propertyName] as string;
+                if ((propertyName != "Pwd" && propertyName != "CertPwd") || string.IsNullOrEmpty(value)) return base[propertyName];
+                try {
+                    return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+                }
+                catch (Exception) {
+                    return value; // saved as plain text before it was protected
+                }
+            }
+            set {
+                string text = value as string;
+                if ((propertyName == "Pwd" || propertyName == "CertPwd") && !string.IsNullOrEmpty(text))
+                    value = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser));
+                base[propertyName] = value;
             }
         }
     }
