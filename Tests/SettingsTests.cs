@@ -19,7 +19,7 @@ namespace Tests
                 window.Show();
                 TextBox host = Ui.Field<TextBox>(window, "hostTextBox");
                 Button login = Ui.Field<Button>(window, "loginBtn");
-                host.Text = stand.Host;
+                host.Text = stand.Host.Substring("http://".Length);
                 host.Focus();
                 Ui.Field<TextBox>(window, "userTextBox").Focus();
                 Assert.NotNull(Ui.Field<PictureBox>(window, "imgCaptcha").BackgroundImage);

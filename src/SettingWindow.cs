@@ -251,6 +251,7 @@ namespace SellerSign
                 btnCaptcha.Enabled = false;
                 return;
             }
+            if (host.IndexOf("://") == -1) host = hostTextBox.Text = "http://" + host;
             if (host.IndexOf("https") != -1) MainController.IsSec = true;
             else MainController.IsSec = false;
 
