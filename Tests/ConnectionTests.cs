@@ -87,6 +87,26 @@ namespace Tests
         }
 
         [Fact]
+        public void RefreshReconnectsOverHttpAfterAnHttpsHostWasTriedAndStopsTheOldConnection()
+        {
+            using (Stand stand = Stand.Connected())
+            {
+                Ui.OnDialog<SettingWindow>(w =>
+                {
+                    Ui.Field<TextBox>(w, "hostTextBox").Text = "https://" + stand.Host.Substring("http://".Length);
+                    Ui.Call(w, "host_LostFocus", null, null);
+                    w.Close();
+                });
+                Ui.Field<ToolStripButton>(stand.Form, "setupBtn").PerformClick();
+                using (Ui.OnDialog<SettingWindow>(w => w.Close()))
+                    Ui.Field<ToolStripButton>(stand.Form, "ConnectButton").PerformClick();
+
+                string first = (string)stand.WaitForCall("hub connected", 2)[0];
+                Assert.Equal(first, (string)stand.WaitForCall("hub disconnected")[0]);
+            }
+        }
+
+        [Fact]
         public void ReloadsAndReconnectsWhenTheTokenIsPluggedOut()
         {
             using (Stand stand = Stand.Connected())

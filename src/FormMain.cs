@@ -124,6 +124,7 @@ namespace SellerSign
             if (!String.IsNullOrEmpty(host))
             {
                 if (host.IndexOf("https") != -1) XLApi.MainController.IsSec = true;
+                else XLApi.MainController.IsSec = false;
 
                 if (XLApi.MainController.IsSec) XLApi.MainController.SERVER = host.Substring(8);
                 else XLApi.MainController.SERVER = host.Substring(7);
@@ -237,6 +238,11 @@ namespace SellerSign
         private void Connect()
         {
             string errorMsg = string.Empty;
+            if (Connection != null)
+            {
+                Connection.Closed -= Connection_Closed;
+                Connection.Stop();
+            }
             Connection = new HubConnection(ServerURI);
             Connection.CookieContainer = XLApi.MainController.cookieJar;
             Connection.StateChanged += Connection_StateChanged;
