@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.Xml;
 using Newtonsoft.Json.Linq;
 using SellerSign;
+using SellerSign.Properties;
 using Xunit;
 
 namespace Tests
@@ -62,6 +63,10 @@ namespace Tests
                 stand.Server.Push("billSigning", "HD001");
                 Assert.Equal("Hóa đơn đã được ký số", (string)stand.WaitForCall("hub billSigningFailure", 2)[1][2]);
                 Assert.Single(stand.Server.CallsTo("FrmSoInvHeader/signBillToken"));
+
+                Settings.Default.SignMethod = "N";
+                foreach (string call in new[] { "billSigning", "billCanceling", "billPapering" }) stand.Server.Push(call, "HD002");
+                Assert.All(stand.WaitForCall("hub billSigningFailure", 5).Skip(2), f => Assert.Equal("Không thể kết nối đến chữ ký số", (string)f[2]));
             }
         }
 

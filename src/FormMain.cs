@@ -436,6 +436,7 @@ namespace SellerSign
             
             if (!TestCert(Properties.Settings.Default.CertPwd))
             {
+                HubProxy.Invoke("billSigningFailure", new object[] { invoiceid, false, "Không thể kết nối đến chữ ký số" });
             }
             else
             {
@@ -598,6 +599,7 @@ namespace SellerSign
             partialParam["formid"] = "SIV";
             if (!TestCert(Properties.Settings.Default.CertPwd))
             {
+                HubProxy.Invoke("billSigningFailure", new object[] { invoiceid, false, "Không thể kết nối đến chữ ký số" });
             }
             else
             {
@@ -745,6 +747,7 @@ namespace SellerSign
             
             if (!TestCert(Properties.Settings.Default.CertPwd))
             {
+                HubProxy.Invoke("billSigningFailure", new object[] { invoiceid, false, "Không thể kết nối đến chữ ký số" });
             }
             else
             {
