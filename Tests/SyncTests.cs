@@ -1,7 +1,11 @@
 using System;
 using System.Data.Common;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -43,6 +47,22 @@ namespace Tests
                 Assert.Contains(Directory.GetFiles(log, "error" + DateTime.Today.Year + "*.log"),
                     file => File.ReadAllLines(file).Any(line => line.Contains("(" + tac + ")\tSetting.CheckSql:")));
                 Assert.True(password.Enabled);
+
+                // an SQL Server that takes the connection and never answers: the attempt gives up in time
+                TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                ThreadPool.QueueUserWorkItem(_ => { TcpClient client = silent.AcceptTcpClient(); Thread.Sleep(25000); client.Close(); silent.Stop(); });
+                type.SelectedValue = "S";
+                Ui.Call(window, "sqlType_SelectionChangeCommitted", type, EventArgs.Empty);
+                Ui.Field<TextBox>(window, "sqlServer").Text = "127.0.0.1," + ((IPEndPoint)silent.LocalEndpoint).Port;
+                Stopwatch watch = Stopwatch.StartNew();
+                message = Ui.OnMessageBox(DialogResult.OK);
+                connect.PerformClick();
+                Assert.StartsWith("Kết nối thất bại. TAC=", message());
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(25));
+                type.SelectedValue = "M";
+                Ui.Call(window, "sqlType_SelectionChangeCommitted", type, EventArgs.Empty);
+                Ui.Field<TextBox>(window, "sqlServer").Text = "localhost";
 
                 password.Text = "sellersign";
                 message = Ui.OnMessageBox(DialogResult.OK);

@@ -1248,7 +1248,7 @@ namespace SellerSign
                 Properties.Settings.Default.SqlServer,
                 Properties.Settings.Default.SqlUser,
                 Properties.Settings.Default.SqlPwd,
-                Properties.Settings.Default.SqlDb);
+                Properties.Settings.Default.SqlDb, 15);
             try
             {
                 conn.Open();

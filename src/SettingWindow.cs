@@ -388,7 +388,7 @@ namespace SellerSign
             {
                 if (string.IsNullOrEmpty(sqlDb.Text)) return;
                 DbConnection dbConn = FormMain.CreateDbConnect(type);
-                dbConn.ConnectionString = FormMain.getConnectString(type, sqlServer.Text, sqlUser.Text, sqlPwd.Text, sqlDb.Text, 0, 0, null);
+                dbConn.ConnectionString = FormMain.getConnectString(type, sqlServer.Text, sqlUser.Text, sqlPwd.Text, sqlDb.Text, 15, 0, null);
                 try
                 {
                     {
