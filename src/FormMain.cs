@@ -1378,7 +1378,7 @@ namespace SellerSign
 
         private void USBAdded(object sender, EventArrivedEventArgs e)
         {
-            USBAddedHandler();
+            BeginInvoke(new MethodInvoker(USBAddedHandler));
         }
         void USBAddedHandler()
         {
@@ -1410,7 +1410,7 @@ namespace SellerSign
 
         private void USBRemoved(object sender, EventArrivedEventArgs e)
         {
-            USBRemovedHandler();
+            BeginInvoke(new MethodInvoker(USBRemovedHandler));
         }
 
         #endregion
