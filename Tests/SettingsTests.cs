@@ -87,19 +87,21 @@ namespace Tests
             }
         }
 
+        const string Run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+
         [Fact]
         public void SavesEachOptionAtOnceAndWritesTheRunKey()
         {
             using (new Stand())
             using (SettingWindow window = new SettingWindow(null))
-            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+            using (Registry.CurrentUser.CreateSubKey(Run))
             {
                 window.Show();
                 CheckBox autoStart = Ui.Field<CheckBox>(window, "cbAutoStart");
                 autoStart.Checked = true;
-                Assert.Equal(typeof(FormMain).Assembly.Location, run.GetValue("SellerSign"));
+                Assert.Equal(typeof(FormMain).Assembly.Location, Registry.CurrentUser.OpenSubKey(Run).GetValue("SellerSign"));
                 autoStart.Checked = false;
-                Assert.Null(run.GetValue("SellerSign"));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(Run).GetValue("SellerSign"));
 
                 Ui.Field<CheckBox>(window, "cbShowOnOpen").Checked = false;
                 ComboBox algorithm = Ui.Field<ComboBox>(window, "signAlgorithm");

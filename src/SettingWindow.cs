@@ -77,6 +77,7 @@ namespace SellerSign
                 RegistryKey reg = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
                 Assembly curAssembly = Assembly.GetExecutingAssembly();
                 reg.SetValue(curAssembly.GetName().Name, curAssembly.Location);
+                reg.Close();
             }
             catch
             {
@@ -91,6 +92,7 @@ namespace SellerSign
                 RegistryKey reg = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
                 Assembly curAssembly = Assembly.GetExecutingAssembly();
                 reg.DeleteValue(curAssembly.GetName().Name);
+                reg.Close();
             }
             catch
             {
@@ -333,6 +335,7 @@ namespace SellerSign
                     sqlDb.Enabled = true;
                     connectBtn.Enabled = true;
                     browseBtn.Visible = true;
+                    browseBtn.Height = sqlDb.Height;
                 }
                 else
                 {
