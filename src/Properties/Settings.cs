@@ -20,10 +20,10 @@ namespace SellerSign.Properties {
         // The login and certificate passwords are kept protected for the current user (DPAPI), not as plain text.
         public override object this[string propertyName] {
             get {
-                string value = base[propertyName] as string;
-                if ((propertyName != "Pwd" && propertyName != "CertPwd") || string.IsNullOrEmpty(value)) return base[propertyName];
+                object value = base[propertyName];
+                if ((propertyName != "Pwd" && propertyName != "CertPwd") || string.IsNullOrEmpty(value as string)) return value;
                 try {
-                    return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+                    return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String((string)value), null, DataProtectionScope.CurrentUser));
                 }
                 catch (Exception) {
                     return value; // saved as plain text before it was protected
