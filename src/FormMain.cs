@@ -39,12 +39,12 @@ namespace SellerSign
         private float ySign = 60;
 
         private String invtemplate = string.Empty;
-        private int _hashAlgorithmName = 2;
+        private int _hashAlgorithmIndex = 2;
         private static DbProviderFactory _factory;
 
-        private string[] oid = new string[] { "MD5", "SHA1", "SHA256", "SHA512" };
-        private string[] han = new string[] { "1.3.14.3.2.3", "1.2.840.113549.1.1.5", "2.16.840.1.101.3.4.2.1", "2.16.840.1.101.3.4.2.3" };
-        private string[] xmlA = new string[] { "http://www.w3.org/2001/04/xmldsig-more#md5", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha1", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha512" };
+        private string[] hashAlgorithmNames = new string[] { "MD5", "SHA1", "SHA256", "SHA512" };
+        private string[] hashAlgorithmOids = new string[] { "1.3.14.3.2.3", "1.2.840.113549.1.1.5", "2.16.840.1.101.3.4.2.1", "2.16.840.1.101.3.4.2.3" };
+        private string[] xmlAlgorithms = new string[] { "http://www.w3.org/2001/04/xmldsig-more#md5", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha1", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha512" };
 
         public string ServerURI
         { 
@@ -61,7 +61,7 @@ namespace SellerSign
 
         bool forceSetup = false;
 
-        private ManagementEventWatcher w = null;
+        private ManagementEventWatcher watcher = null;
 
         bool forceClose = false;
 
@@ -88,7 +88,7 @@ namespace SellerSign
             if (!Properties.Settings.Default.ShowWhenOpen) this.Visible = false;
 
             AddRemoveUSBHandler();
-            AddInsetUSBHandler();
+            AddInsertUSBHandler();
         }
 
         void LoadSetting()
@@ -100,11 +100,11 @@ namespace SellerSign
 
             invtemplate = string.Empty;
             string host = Properties.Settings.Default.Host.ToLower();
-            for (int i = 0; i < oid.Length; i++)
+            for (int i = 0; i < hashAlgorithmNames.Length; i++)
             {
-                if (oid[i] == Properties.Settings.Default.SignAlgorithm)
+                if (hashAlgorithmNames[i] == Properties.Settings.Default.SignAlgorithm)
                 {
-                    _hashAlgorithmName = i;
+                    _hashAlgorithmIndex = i;
                     break;
                 }
             }
@@ -145,10 +145,10 @@ namespace SellerSign
                                 string effStr = cert.GetEffectiveDateString();
                                 string expStr = cert.GetExpirationDateString();
                                 // lấy thông tin đơn vị
-                                JObject limitNTran = new JObject();
-                                limitNTran["limit"] = 1;
-                                limitNTran["type"] = "O";//cột loại công ty phải bằng O - Công ty mẹ
-                                ActionResult reInv = XLApi.MainController.PostRequest("FrmCsNameAddress", "get", limitNTran);
+                                JObject partialParam = new JObject();
+                                partialParam["limit"] = 1;
+                                partialParam["type"] = "O";//cột loại công ty phải bằng O - Công ty mẹ
+                                ActionResult reInv = XLApi.MainController.PostRequest("FrmCsNameAddress", "get", partialParam);
                                 if (reInv != null && reInv.success)
                                 {
                                     if (reInv.data != null && reInv.data.HasValues)
@@ -256,9 +256,9 @@ namespace SellerSign
             }
 
             ShowMsg("Đã kết nối đến " + ServerURI, Color.Black);
-            JObject limitNTran = new JObject();
-            limitNTran["connectId"] = Connection.ConnectionId;
-            var usbToken = XLApi.MainController.PostRequest("FrmSoInvHeader", "usbTokenConnect", limitNTran);
+            JObject partialParam = new JObject();
+            partialParam["connectId"] = Connection.ConnectionId;
+            var usbToken = XLApi.MainController.PostRequest("FrmSoInvHeader", "usbTokenConnect", partialParam);
 
             if (!String.IsNullOrEmpty(errorMsg))
             {
@@ -454,10 +454,10 @@ namespace SellerSign
 
                 if (result != null)
                 {
-                    ActionFileResult pdfFile = result as ActionFileResult;
-                    if (pdfFile.success && pdfFile.file != null)
+                    ActionFileResult xmlFile = result as ActionFileResult;
+                    if (xmlFile.success && xmlFile.file != null)
                     {
-                        string plainString = Encoding.UTF8.GetString(pdfFile.file);
+                        string plainString = Encoding.UTF8.GetString(xmlFile.file);
                         using (MemoryStream signed = SignXmlFile(plainString, Properties.Settings.Default.CertPwd, "Cancel"))
                         {
                             if (signed != null)
@@ -502,7 +502,7 @@ namespace SellerSign
                     using (MemoryStream signedPdfMs = new MemoryStream())
                     {
                         #region pkcs1
-                        RSACryptoServiceProvider prova = (RSACryptoServiceProvider)cert.PrivateKey;
+                        RSACryptoServiceProvider privateKey = (RSACryptoServiceProvider)cert.PrivateKey;
                         if (Properties.Settings.Default.SignMethod != "Y")
                         {
                             SecureString pwdSecure = new SecureString();
@@ -510,9 +510,9 @@ namespace SellerSign
                             {
                                 pwdSecure.AppendChar(c);
                             }
-                            var cp = new CspParameters(prova.CspKeyContainerInfo.ProviderType, prova.CspKeyContainerInfo.ProviderName, prova.CspKeyContainerInfo.KeyContainerName, null, pwdSecure);
+                            var cp = new CspParameters(privateKey.CspKeyContainerInfo.ProviderType, privateKey.CspKeyContainerInfo.ProviderName, privateKey.CspKeyContainerInfo.KeyContainerName, null, pwdSecure);
                             cp.Flags = CspProviderFlags.NoPrompt;
-                            prova = new RSACryptoServiceProvider(cp);
+                            privateKey = new RSACryptoServiceProvider(cp);
                         }
                         #endregion
                         using (iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(pdfFile))
@@ -525,17 +525,17 @@ namespace SellerSign
                             {
                                 iTextSharp.text.pdf.PdfSignatureAppearance appearance = stamper.SignatureAppearance;
 
-                                iTextSharp.text.Rectangle tmpr = reader.GetPageSize(reader.NumberOfPages);
+                                iTextSharp.text.Rectangle pageSize = reader.GetPageSize(reader.NumberOfPages);
 
                                 string cnName = SellerSign.FormMain.GetCNName(cert);
                                 Bitmap bmp = new Bitmap(410, 210);
                                 RectangleF rectf = new RectangleF(20, 5, 400, 200);
-                                Graphics imgeg = Graphics.FromImage(bmp);
-                                imgeg.DrawImage(SellerSign.Properties.Resources.cancel, 0, 0, 410, 210);
-                                imgeg.SmoothingMode = SmoothingMode.AntiAlias;
-                                imgeg.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                                imgeg.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                                imgeg.Flush();
+                                Graphics graphics = Graphics.FromImage(bmp);
+                                graphics.DrawImage(SellerSign.Properties.Resources.cancel, 0, 0, 410, 210);
+                                graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                                graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                                graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                                graphics.Flush();
 
                                 //signature
                                 appearance.Reason = "Cancel";
@@ -544,12 +544,12 @@ namespace SellerSign
                                 appearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.COURIER, 1, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.WHITE);
 
                                 //create a visible box around the signature
-                                int xSign = Convert.ToInt32(tmpr.Height - 70) / 2;
-                                int ySign = Convert.ToInt32(tmpr.Width - 140) / 2;
-                                iTextSharp.text.Rectangle signaturePosition = new iTextSharp.text.Rectangle(ySign, xSign, ySign + 300, xSign + 70);
+                                int ySign = Convert.ToInt32(pageSize.Height - 70) / 2;
+                                int xSign = Convert.ToInt32(pageSize.Width - 140) / 2;
+                                iTextSharp.text.Rectangle signaturePosition = new iTextSharp.text.Rectangle(xSign, ySign, xSign + 300, ySign + 70);
                                 appearance.SetVisibleSignature(signaturePosition, reader.NumberOfPages, null);
 
-                                iTextSharp.text.pdf.security.X509Certificate2Signature sgn = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, oid[_hashAlgorithmName]);
+                                iTextSharp.text.pdf.security.X509Certificate2Signature sgn = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, hashAlgorithmNames[_hashAlgorithmIndex]);
 
                                 //Note that we need to pass a chain to be able to do the signature of a timestamp
                                 X509CertificateParser parser = new X509CertificateParser();
@@ -889,7 +889,7 @@ namespace SellerSign
                         using (MemoryStream signedPdfMs = new MemoryStream())
                         {
                             #region pkcs1
-                            RSACryptoServiceProvider prova = (RSACryptoServiceProvider)cert.PrivateKey;
+                            RSACryptoServiceProvider privateKey = (RSACryptoServiceProvider)cert.PrivateKey;
                             if (Properties.Settings.Default.SignMethod != "Y")
                             {
                                 SecureString pwdSecure = new SecureString();
@@ -897,9 +897,9 @@ namespace SellerSign
                                 {
                                     pwdSecure.AppendChar(c);
                                 }
-                                var cp = new CspParameters(prova.CspKeyContainerInfo.ProviderType, prova.CspKeyContainerInfo.ProviderName, prova.CspKeyContainerInfo.KeyContainerName, null, pwdSecure);
+                                var cp = new CspParameters(privateKey.CspKeyContainerInfo.ProviderType, privateKey.CspKeyContainerInfo.ProviderName, privateKey.CspKeyContainerInfo.KeyContainerName, null, pwdSecure);
                                 cp.Flags = CspProviderFlags.NoPrompt;
-                                prova = new RSACryptoServiceProvider(cp);
+                                privateKey = new RSACryptoServiceProvider(cp);
                             }
                             #endregion
                             using (iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(unsigned))
@@ -910,33 +910,31 @@ namespace SellerSign
                                 {
                                     iTextSharp.text.pdf.PdfSignatureAppearance appearance = stamper.SignatureAppearance;
 
-                                    iTextSharp.text.Rectangle tmpr = reader.GetPageSize(reader.NumberOfPages);
-
                                     // Ky bởi: [tên CA]
                                     // Ngày ký: [Ngày tháng năm]
                                     string content = "Ký bởi: " + SellerSign.FormMain.GetCNName(cert) + "\n" +
                                                     "Ngày ký: " + DateTime.Today.ToString("dd/MM/yyyy");
                                     using (Bitmap bmp = new Bitmap(410, 210))
                                     {
-                                        using (Graphics imgeg = Graphics.FromImage(bmp))
+                                        using (Graphics graphics = Graphics.FromImage(bmp))
                                         {
-                                            imgeg.DrawImage(SellerSign.Properties.Resources.cks, 0, 0, 410, 210);
-                                            imgeg.SmoothingMode = SmoothingMode.AntiAlias;
-                                            imgeg.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                                            imgeg.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                                            graphics.DrawImage(SellerSign.Properties.Resources.cks, 0, 0, 410, 210);
+                                            graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                                            graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                                            graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
                                             using (Font original = new Font("Arial", 120, FontStyle.Regular, GraphicsUnit.Pixel))
                                             {
                                                 int space = 5;
                                                 var rect = new Rectangle(space, space, 400, 200);
-                                                var smallerSize = FindFont(imgeg, content, rect.Size, original);
+                                                var smallerSize = FindFont(graphics, content, rect.Size, original);
                                                 var sf = new StringFormat()
                                                 {
                                                     Alignment = StringAlignment.Center,
                                                     LineAlignment = StringAlignment.Center
                                                 };
-                                                imgeg.DrawString(content, smallerSize, new SolidBrush(Color.Black), rect, sf);
+                                                graphics.DrawString(content, smallerSize, new SolidBrush(Color.Black), rect, sf);
                                             }
-                                            imgeg.Flush();
+                                            graphics.Flush();
 
                                             //signature
                                             appearance.Reason = reason;
@@ -948,7 +946,7 @@ namespace SellerSign
                                             iTextSharp.text.Rectangle signaturePosition = new iTextSharp.text.Rectangle(xSign, ySign, xSign + 300, ySign + 70);
                                             appearance.SetVisibleSignature(signaturePosition, reader.NumberOfPages, null);
 
-                                            iTextSharp.text.pdf.security.X509Certificate2Signature sgn = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, oid[_hashAlgorithmName]);
+                                            iTextSharp.text.pdf.security.X509Certificate2Signature sgn = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, hashAlgorithmNames[_hashAlgorithmIndex]);
 
                                             //Note that we need to pass a chain to be able to do the signature of a timestamp
                                             X509CertificateParser parser = new X509CertificateParser();
@@ -1091,13 +1089,13 @@ namespace SellerSign
             {
                 if (cert != null)
                 {
-                    using (MemoryStream signedPdfMs = new MemoryStream())
+                    using (MemoryStream signedXmlMs = new MemoryStream())
                     {
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(xmlString);
                         doc.PreserveWhitespace = true;
                         SignedXml signedXml = new SignedXml(doc);
-                        RSACryptoServiceProvider prova = (RSACryptoServiceProvider)cert.PrivateKey;
+                        RSACryptoServiceProvider privateKey = (RSACryptoServiceProvider)cert.PrivateKey;
                         if (Properties.Settings.Default.SignMethod != "Y")
                         {
                             SecureString pwdSecure = new SecureString();
@@ -1108,13 +1106,13 @@ namespace SellerSign
 
                             CspParameters cp = new CspParameters()
                             {
-                                ProviderType = prova.CspKeyContainerInfo.ProviderType,
-                                ProviderName = prova.CspKeyContainerInfo.ProviderName,
-                                KeyContainerName = prova.CspKeyContainerInfo.KeyContainerName,                                
+                                ProviderType = privateKey.CspKeyContainerInfo.ProviderType,
+                                ProviderName = privateKey.CspKeyContainerInfo.ProviderName,
+                                KeyContainerName = privateKey.CspKeyContainerInfo.KeyContainerName,                                
                                 KeyPassword = pwdSecure,
                                 Flags = CspProviderFlags.NoPrompt
                             };
-                            prova = new RSACryptoServiceProvider(cp);
+                            privateKey = new RSACryptoServiceProvider(cp);
                         }
                         Reference reference = new Reference();
                         reference.Uri = "#data";
@@ -1124,7 +1122,7 @@ namespace SellerSign
 
                         signedXml.KeyInfo = GetKeyInfo(cert);
                         signedXml.AddReference(reference);
-                        signedXml.SigningKey = prova;
+                        signedXml.SigningKey = privateKey;
                         // Add the signing time property
                         XmlDocument xmlDoc2 = new XmlDocument();
                         XmlNode node1 = xmlDoc2.CreateNode(XmlNodeType.Element, "SignatureProperties", "");
@@ -1142,8 +1140,8 @@ namespace SellerSign
                         if (elem == null)
                             elem = doc.DocumentElement;
                         elem.AppendChild(doc.ImportNode(xmlDigitalSignature, true));
-                        doc.Save(signedPdfMs);
-                        return signedPdfMs;
+                        doc.Save(signedXmlMs);
+                        return signedXmlMs;
                     }
                 }
             }
@@ -1330,18 +1328,18 @@ namespace SellerSign
                 query.EventClassName = "__InstanceDeletionEvent";
                 query.WithinInterval = new TimeSpan(0, 0, 3);
                 query.Condition = @"TargetInstance ISA 'Win32_USBHub'";
-                w = new ManagementEventWatcher(scope, query);
-                w.EventArrived += new EventArrivedEventHandler(USBRemoved);
-                w.Start();
+                watcher = new ManagementEventWatcher(scope, query);
+                watcher.EventArrived += new EventArrivedEventHandler(USBRemoved);
+                watcher.Start();
             }
             catch (Exception e)
             {
-                if (w != null)
-                    w.Stop();
+                if (watcher != null)
+                    watcher.Stop();
             }
         }
 
-        private void AddInsetUSBHandler()
+        private void AddInsertUSBHandler()
         {
             try
             {
@@ -1352,14 +1350,14 @@ namespace SellerSign
                 query.EventClassName = "__InstanceCreationEvent";
                 query.WithinInterval = new TimeSpan(0, 0, 3);
                 query.Condition = @"TargetInstance ISA 'Win32_USBHub'";
-                w = new ManagementEventWatcher(scope, query);
-                w.EventArrived += new EventArrivedEventHandler(USBAdded);
-                w.Start();
+                watcher = new ManagementEventWatcher(scope, query);
+                watcher.EventArrived += new EventArrivedEventHandler(USBAdded);
+                watcher.Start();
             }
             catch (Exception e)
             {
-                if (w != null)
-                    w.Stop();
+                if (watcher != null)
+                    watcher.Stop();
             }
         }
 
@@ -1408,7 +1406,7 @@ namespace SellerSign
             if (cert == null || !cert.HasPrivateKey) return false;
             try
             {
-                RSACryptoServiceProvider prova = (RSACryptoServiceProvider)cert.PrivateKey;
+                RSACryptoServiceProvider privateKey = (RSACryptoServiceProvider)cert.PrivateKey;
                 if (Properties.Settings.Default.SignMethod != "Y")
                 {
                     SecureString pwdSecure = new SecureString();
@@ -1418,17 +1416,17 @@ namespace SellerSign
                     }
 
                     CspParameters cspParams = new CspParameters();
-                    cspParams.KeyContainerName = prova.CspKeyContainerInfo.KeyContainerName;
-                    cspParams.ProviderName = prova.CspKeyContainerInfo.ProviderName;
-                    cspParams.ProviderType = prova.CspKeyContainerInfo.ProviderType;
+                    cspParams.KeyContainerName = privateKey.CspKeyContainerInfo.KeyContainerName;
+                    cspParams.ProviderName = privateKey.CspKeyContainerInfo.ProviderName;
+                    cspParams.ProviderType = privateKey.CspKeyContainerInfo.ProviderType;
                     cspParams.KeyPassword = pwdSecure;
                     cspParams.Flags = CspProviderFlags.NoPrompt;
-                    prova = new RSACryptoServiceProvider(cspParams);
-                    prova.PersistKeyInCsp = true;
+                    privateKey = new RSACryptoServiceProvider(cspParams);
+                    privateKey.PersistKeyInCsp = true;
                 }
                 string plainText = "plain text to sign";
-                byte[] signature = prova.SignData(Encoding.Unicode.GetBytes(plainText), oid[_hashAlgorithmName]);
-                bool success = prova.VerifyData(Encoding.Unicode.GetBytes(plainText), oid[_hashAlgorithmName], signature);
+                byte[] signature = privateKey.SignData(Encoding.Unicode.GetBytes(plainText), hashAlgorithmNames[_hashAlgorithmIndex]);
+                bool success = privateKey.VerifyData(Encoding.Unicode.GetBytes(plainText), hashAlgorithmNames[_hashAlgorithmIndex], signature);
                 return success;
             }
             catch (Exception ex)
@@ -1628,20 +1626,20 @@ namespace SellerSign
 
         private void toolStripButton1_Click(object sender, EventArgs e)
         {
-            string errorMessage = string.Empty;
+            string fileName = string.Empty;
             OpenFileDialog openFileDialog1 = new OpenFileDialog();
             openFileDialog1.Filter = "Xml Files(*.xml)|*.xml";
             if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                errorMessage = openFileDialog1.FileName;
-                string plainString = File.ReadAllText(errorMessage);
+                fileName = openFileDialog1.FileName;
+                string plainString = File.ReadAllText(fileName);
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection stcollection = (X509Certificate2Collection)store.Certificates;
-                X509Certificate2Collection signTrue = X509Certificate2UI.SelectFromCollection(stcollection, "Chọn chứng chỉ", "Chọn một chứng chỉ trong danh sách dùng để ký số", X509SelectionFlag.SingleSelection);
-                if (signTrue.Count == 1)
+                X509Certificate2Collection sel = X509Certificate2UI.SelectFromCollection(stcollection, "Chọn chứng chỉ", "Chọn một chứng chỉ trong danh sách dùng để ký số", X509SelectionFlag.SingleSelection);
+                if (sel.Count == 1)
                 {
-                    cert = signTrue[0];
+                    cert = sel[0];
                 }
                 store.Close();
                 Properties.Settings.Default.SignMethod = "Y";

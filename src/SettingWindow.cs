@@ -244,7 +244,7 @@ namespace SellerSign
             host_LostFocus(null, null);
         }
 
-        private void host_LostFocus(object p1, object p2)
+        private void host_LostFocus(object sender, EventArgs e)
         {
             string host = hostTextBox.Text;
             if (string.IsNullOrEmpty(host))
