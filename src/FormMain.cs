@@ -94,7 +94,6 @@ namespace SellerSign
         void LoadSetting()
         {
             hasConfig = false;
-            string errorMsg = String.Empty;
             // 1. SETUP: host, u, p
             XLApi.MainController.COOKIES = Properties.Settings.Default.Cookies;
 
@@ -119,7 +118,7 @@ namespace SellerSign
                 if (!String.IsNullOrEmpty(Properties.Settings.Default.SecKey))
                 {
                     // 2. SETUP: login
-                    var login = XLApi.MainController.LoginWithSecKey(Properties.Settings.Default.User, Properties.Settings.Default.Pwd, Properties.Settings.Default.SecKey);
+                    XLApi.MainController.LoginWithSecKey(Properties.Settings.Default.User, Properties.Settings.Default.Pwd, Properties.Settings.Default.SecKey);
                     if (XLApi.MainController.USER == null)
                     {
                         if (!this.Visible) forceSetup = true;
@@ -136,7 +135,7 @@ namespace SellerSign
                         {
                             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                             store.Open(OpenFlags.OpenExistingOnly);
-                            X509Certificate2Collection stcollection = (X509Certificate2Collection)store.Certificates;
+                            X509Certificate2Collection stcollection = store.Certificates;
                             X509Certificate2Collection collection = stcollection.Find(X509FindType.FindBySerialNumber, Properties.Settings.Default.CertNo, false);
                             if (collection.Count == 1)
                             {
@@ -224,7 +223,6 @@ namespace SellerSign
 
         private void Connect()
         {
-            string errorMsg = string.Empty;
             if (Connection != null)
             {
                 Connection.Closed -= Connection_Closed;
@@ -258,12 +256,8 @@ namespace SellerSign
             ShowMsg("Đã kết nối đến " + ServerURI, Color.Black);
             JObject partialParam = new JObject();
             partialParam["connectId"] = Connection.ConnectionId;
-            var usbToken = XLApi.MainController.PostRequest("FrmSoInvHeader", "usbTokenConnect", partialParam);
+            XLApi.MainController.PostRequest("FrmSoInvHeader", "usbTokenConnect", partialParam);
 
-            if (!String.IsNullOrEmpty(errorMsg))
-            {
-                ShowMsg(errorMsg, Color.Red);
-            }
             SetNotifyIcon(Properties.Resources.active);
             ShowMsg("Đã kết nối với máy chủ " + ServerURI, Color.Black);
             dispatcherTimer.Start();
@@ -289,8 +283,6 @@ namespace SellerSign
                 int totalResult = 0;
                 try
                 {
-                    string processId = string.Empty;
-
                     if (!string.IsNullOrEmpty(sqlNad))
                     {
                         cmd.CommandText = sqlNad;
@@ -360,8 +352,6 @@ namespace SellerSign
                 DbCommand cmd = conn.CreateCommand();
                 try
                 {
-                    string processId = string.Empty;
-
                     cmd.CommandText = sql;
                     adapter.SelectCommand = cmd;
                     DataTable dataTable = new DataTable();
@@ -527,11 +517,11 @@ namespace SellerSign
 
                                 iTextSharp.text.Rectangle pageSize = reader.GetPageSize(reader.NumberOfPages);
 
-                                string cnName = SellerSign.FormMain.GetCNName(cert);
+                                string cnName = GetCNName(cert);
                                 Bitmap bmp = new Bitmap(410, 210);
                                 RectangleF rectf = new RectangleF(20, 5, 400, 200);
                                 Graphics graphics = Graphics.FromImage(bmp);
-                                graphics.DrawImage(SellerSign.Properties.Resources.cancel, 0, 0, 410, 210);
+                                graphics.DrawImage(Properties.Resources.cancel, 0, 0, 410, 210);
                                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                                 graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
@@ -912,13 +902,13 @@ namespace SellerSign
 
                                     // Ky bởi: [tên CA]
                                     // Ngày ký: [Ngày tháng năm]
-                                    string content = "Ký bởi: " + SellerSign.FormMain.GetCNName(cert) + "\n" +
+                                    string content = "Ký bởi: " + GetCNName(cert) + "\n" +
                                                     "Ngày ký: " + DateTime.Today.ToString("dd/MM/yyyy");
                                     using (Bitmap bmp = new Bitmap(410, 210))
                                     {
                                         using (Graphics graphics = Graphics.FromImage(bmp))
                                         {
-                                            graphics.DrawImage(SellerSign.Properties.Resources.cks, 0, 0, 410, 210);
+                                            graphics.DrawImage(Properties.Resources.cks, 0, 0, 410, 210);
                                             graphics.SmoothingMode = SmoothingMode.AntiAlias;
                                             graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                                             graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
@@ -1059,7 +1049,6 @@ namespace SellerSign
         private string GetPrintCode(string invoiceid, JArray prints)
         {
             string prtcode = string.Empty;
-            string prt = string.Empty;
 
             JObject partialParam = new JObject();
             partialParam["invoiceid"] = invoiceid;
@@ -1135,8 +1124,7 @@ namespace SellerSign
                         signedXml.ComputeSignature();
                         XmlElement xmlDigitalSignature = signedXml.GetXml();
                         xmlDigitalSignature.SetAttribute("Id", reason);
-                        XmlElement elem = null;
-                        elem = (XmlElement)doc.SelectSingleNode("HDon/DSCKS/NBan");
+                        XmlElement elem = (XmlElement)doc.SelectSingleNode("HDon/DSCKS/NBan");
                         if (elem == null)
                             elem = doc.DocumentElement;
                         elem.AppendChild(doc.ImportNode(xmlDigitalSignature, true));
@@ -1387,8 +1375,6 @@ namespace SellerSign
             if (Connection != null)
             {
                 ShowMsg("USB was plugged out", Color.Black);
-                string errorMsg = string.Empty;
-                
                 LoadSetting();
             }
         }
@@ -1448,8 +1434,6 @@ namespace SellerSign
             }
             else
             {
-                bool bottomOfScroll = true;
-
                 txtLogs.AppendText(msg + Environment.NewLine, color);
 
                 statusText.Text = msg;
@@ -1546,7 +1530,6 @@ namespace SellerSign
             if (Connection != null)
             {
                 //cp: Truyền cookies token = Connection.ConnectionId
-                string errorMsg = string.Empty;
                 JObject partialParam = new JObject();
                 partialParam["connectId"] = Connection.ConnectionId;
                 var usbToken = XLApi.MainController.PostRequest("FrmSoInvHeader", "usbTokenConnect", partialParam);
@@ -1566,7 +1549,6 @@ namespace SellerSign
 
         private void CloseConnection()
         {
-            string errorMsg = string.Empty;
             cert = null;
             conn = null;
             StatusSend();
@@ -1607,7 +1589,6 @@ namespace SellerSign
                 }
             }                   
             CloseConnection();
-            string errorMsg = string.Empty;   
         }
 
         private void FormMain_MinimumSizeChanged(object sender, EventArgs e)
@@ -1635,7 +1616,7 @@ namespace SellerSign
                 string plainString = File.ReadAllText(fileName);
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection stcollection = (X509Certificate2Collection)store.Certificates;
+                X509Certificate2Collection stcollection = store.Certificates;
                 X509Certificate2Collection sel = X509Certificate2UI.SelectFromCollection(stcollection, "Chọn chứng chỉ", "Chọn một chứng chỉ trong danh sách dùng để ký số", X509SelectionFlag.SingleSelection);
                 if (sel.Count == 1)
                 {

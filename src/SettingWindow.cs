@@ -291,7 +291,6 @@ namespace SellerSign
             if (string.IsNullOrEmpty(res) && MainController.USER != null)
             {
                 //lay khoa bi mat
-                string key = string.Empty;
                 JObject json = new JObject();
                 json["userId"] = MainController.USER.operatorid;
                 ActionResult result = MainController.PostRequest("FrmCsOperator", "getSKey", json);
@@ -394,26 +393,24 @@ namespace SellerSign
                 dbConn.ConnectionString = FormMain.getConnectString(type, sqlServer.Text, sqlUser.Text, sqlPwd.Text, sqlDb.Text, 15, 0, null);
                 try
                 {
+                    dbConn.Open();
+                    dbConn.Close();
+                    sqlType.Enabled = false;
+                    sqlServer.Enabled = false;
+                    sqlUser.Enabled = false;
+                    sqlPwd.Enabled = false;
+                    sqlDb.Enabled = false;
+                    connectBtn.Text = "Kết nối lại";
+                    if (!silent)
                     {
-                        dbConn.Open();
-                        dbConn.Close();
-                        sqlType.Enabled = false;
-                        sqlServer.Enabled = false;
-                        sqlUser.Enabled = false;
-                        sqlPwd.Enabled = false;
-                        sqlDb.Enabled = false;
-                        connectBtn.Text = "Kết nối lại";
-                        if (!silent)
-                        {
-                            Settings.Default.SqlType = type;
-                            Settings.Default.SqlServer = sqlServer.Text;
-                            Settings.Default.SqlUser = sqlUser.Text;
-                            Settings.Default.SqlPwd = sqlPwd.Text;
-                            Settings.Default.SqlDb = sqlDb.Text;
-                            Settings.Default.Save();
-                            MessageBox.Show(this, "Kết nối thành công", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                            IsDirty = true;
-                        }
+                        Settings.Default.SqlType = type;
+                        Settings.Default.SqlServer = sqlServer.Text;
+                        Settings.Default.SqlUser = sqlUser.Text;
+                        Settings.Default.SqlPwd = sqlPwd.Text;
+                        Settings.Default.SqlDb = sqlDb.Text;
+                        Settings.Default.Save();
+                        MessageBox.Show(this, "Kết nối thành công", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        IsDirty = true;
                     }
                 }
                 catch (Exception ex)
