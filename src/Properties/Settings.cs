@@ -18,10 +18,14 @@ namespace SellerSign.Properties {
         }
 
         // The login and certificate passwords are kept protected for the current user (DPAPI), not as plain text.
+        private static bool IsProtected(string propertyName) {
+            return propertyName == "Pwd" || propertyName == "CertPwd";
+        }
+
         public override object this[string propertyName] {
             get {
                 object value = base[propertyName];
-                if ((propertyName != "Pwd" && propertyName != "CertPwd") || string.IsNullOrEmpty(value as string)) return value;
+                if (!IsProtected(propertyName) || string.IsNullOrEmpty(value as string)) return value;
                 try {
                     return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String((string)value), null, DataProtectionScope.CurrentUser));
                 }
@@ -31,7 +35,7 @@ namespace SellerSign.Properties {
             }
             set {
                 string text = value as string;
-                if ((propertyName == "Pwd" || propertyName == "CertPwd") && !string.IsNullOrEmpty(text))
+                if (IsProtected(propertyName) && !string.IsNullOrEmpty(text))
                     value = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser));
                 base[propertyName] = value;
             }
